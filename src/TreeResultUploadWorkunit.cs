@@ -5,6 +5,7 @@ using Torritix.Client.Framework.Helper;
 using Torritix.Remediation.Agent.Common.DataModels;
 using Torritix.Remediation.Agent.Common.Exceptions;
 using Torritix.Remediation.Agent.Common.Interfaces;
+using Torritix.Remediation.Agent.Common.RestProvider;
 using Torritix.Remediation.Agent.Common.RestProvider.RestAdapterInterfaces;
 using Torritix.Remediation.Agent.Common.RestProvider.RestAdapters;
 using Torritix.Remediation.Agent.Common.Utilities;
@@ -48,10 +49,11 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
 
             bool bSuccess = false;
             string body = JsonConvert.SerializeObject(TreeResult);
-            // Unless the run is marked Sent, the RemediationStatus property is dropped from the
-            // JSON, so the server receives no status field at all rather than a non-Sent value.
+            // When the run is still marked Sent, the RemediationStatus property is dropped from the
+            // JSON, so the server receives no status field at all rather than Sent; any other
+            // status, such as Skipped or the tree's outcome, is kept.
             // Round-tripping through a JObject keeps every other property exactly as serialized.
-            if (TreeResult.RemediationStatus != RemediationStatus.Sent)
+            if (TreeResult.RemediationStatus == RemediationStatus.Sent)
             {
                 JObject json = (JObject)JsonConvert.DeserializeObject(body);
                 // Property(...) is looked up by the C# member name, so this relies on the

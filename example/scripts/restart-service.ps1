@@ -1,0 +1,1 @@
+Write-Output "Service restarted"
