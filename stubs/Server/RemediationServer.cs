@@ -60,12 +60,11 @@ public sealed class RemediationServer : IDisposable
         var request = context.Request;
         string path = request.Url.AbsolutePath.Trim('/');
         string line = $"{request.HttpMethod} {request.Url.PathAndQuery}";
-        string plans = File.ReadAllText(_plansFile);
         byte[] answer = null;
 
         if (request.HttpMethod == "GET" && path == Resources.DownloadExecutionTreeApiPath)
         {
-            answer = Encoding.UTF8.GetBytes(plans);
+            answer = File.ReadAllBytes(_plansFile);
         }
         else if (request.HttpMethod == "GET" && path == Resources.FileDownloadPath)
         {
@@ -77,7 +76,7 @@ public sealed class RemediationServer : IDisposable
             string body = new StreamReader(request.InputStream).ReadToEnd();
             line += " " + body;
             string incidentId = (string)JObject.Parse(body)["IncidentId"];
-            bool known = JArray.Parse(plans).Any(plan => (string)plan["IncidentId"] == incidentId);
+            bool known = JArray.Parse(File.ReadAllText(_plansFile)).Any(plan => (string)plan["IncidentId"] == incidentId);
             answer = Encoding.UTF8.GetBytes(new JObject { ["isSuccess"] = known }.ToString());
         }
 
