@@ -47,6 +47,8 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
 
         private readonly uint _queueCapacity = 100;
         private readonly CancellationTokenSource _tokenSource;
+        // Taken once while the source is alive: callbacks can still run after stopping disposes it.
+        private readonly CancellationToken _token;
 
         private readonly Timer TreeDownloadWorkUnitGenerator;
         private readonly IWorkUnitProcessor TreeDownloadProcessor;
@@ -61,6 +63,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
             _agent = agent;
             _log = _agent.CreateLogger(PluginLogId, _agent.GetType());
             _tokenSource = new CancellationTokenSource();
+            _token = _tokenSource.Token;
 
             FileUtility = new FileUtility();
             TreeDownloadProcessor = new WorkUnitProcessor(_log, "Remediation Tree Download", 1);
@@ -112,6 +115,8 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
             TreeDownloadProcessor.Dispose();
             SkillExecutionProcessor.Dispose();
             TreeResultUploadProcessor.Dispose();
+            _nestedSkillsContainer?.Dispose();
+            _nestedRemediationEngineContainer?.Dispose();
             _tokenSource.Dispose();
             _log.Info("Stopped.");
         }
@@ -146,7 +151,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
             TreeDownloadWorkUnit treeDownloadWU = new TreeDownloadWorkUnit(
                     _log, 
                     this._restAdapter,
-                    this._tokenSource.Token, ProcessDownloadedTree);
+                    this._token, ProcessDownloadedTree);
 
             TreeDownloadProcessor.AddWorkUnitToQueue(treeDownloadWU);
         }
@@ -157,7 +162,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
 
             // Callbacks can arrive after shutdown has begun, so each one checks the token before
             // scheduling further work.
-            if (this._tokenSource.Token.IsCancellationRequested)
+            if (this._token.IsCancellationRequested)
             {
                 _log.Warning($"{nameof(ProcessDownloadedTree)} - Cancellation of processing has been requested. Aborting work unit processing...");
                 return;
@@ -202,11 +207,14 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
             };
 
             // Each plan gets fresh nested containers so skill and engine instances are not shared
-            // between trees; the fields hold only the most recent pair.
+            // between trees; the fields hold only the most recent pair, so the previous pair is
+            // disposed as it is replaced, and the last one when the plug-in stops.
+            _nestedSkillsContainer?.Dispose();
             _nestedSkillsContainer = _skillsContainer.GetNestedContainer();
             _nestedSkillsContainer.Inject(skillSettings);
             var allSkills = _nestedSkillsContainer.GetAllInstances<ISkill>();
 
+            _nestedRemediationEngineContainer?.Dispose();
             _nestedRemediationEngineContainer = _remediationEngineContainer.GetNestedContainer();
             _nestedRemediationEngineContainer.Inject<IAgent>(this._agent);
             _nestedRemediationEngineContainer.Inject(this._log);
@@ -218,7 +226,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                 this._agent,
                 this._log,
                 this._restAdapter,
-                this._tokenSource.Token,
+                this._token,
                 ProcessSkillExecutionResult,
                 FileUtility,
                 newTree,
@@ -231,7 +239,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
         {
             _log.Info($"{nameof(ProcessSkillExecutionResult)} - Processing skill execution result");
 
-            if (this._tokenSource.Token.IsCancellationRequested)
+            if (this._token.IsCancellationRequested)
             {
                 _log.Warning($"{nameof(ProcessSkillExecutionResult)} - Cancellation of processing has been requested. Aborting work unit processing...");
                 return;
@@ -245,7 +253,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
             TreeResultUploadWorkUnit treeResultUploadWU = new TreeResultUploadWorkUnit(
                 _log,
                 this._restAdapter,
-                this._tokenSource.Token, ProcessTreeResultUploadResponseContent,
+                this._token, ProcessTreeResultUploadResponseContent,
                 executedTreeDto);
 
             TreeResultUploadProcessor.AddWorkUnitToQueue(treeResultUploadWU);
@@ -255,7 +263,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
         {
             _log.Info($"{nameof(ProcessTreeResultUploadResponseContent)} - Processing tree result upload response");
 
-            if (this._tokenSource.Token.IsCancellationRequested)
+            if (this._token.IsCancellationRequested)
             {
                 _log.Warning($"{nameof(ProcessTreeResultUploadResponseContent)} - Cancellation of processing has been requested. Aborting work unit processing...");
                 return;
@@ -303,7 +311,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                         TreeResultUploadWorkUnit treeResultUploadWU = new TreeResultUploadWorkUnit(
                             _log,
                             this._restAdapter,
-                            this._tokenSource.Token, ProcessTreeResultUploadResponseContent,
+                            this._token, ProcessTreeResultUploadResponseContent,
                             deserializedTreeResponse);
 
                         TreeResultUploadProcessor.AddWorkUnitToQueue(treeResultUploadWU);

@@ -29,6 +29,17 @@ public class ExecutionManagerPluginTests
     }
 
     [Fact]
+    public void CallbacksArrivingAfterStopAbortQuietly()
+    {
+        var plugin = new ExecutionManagerPlugin(new ConsoleAgent(Path.GetTempPath()));
+        plugin.Start();
+        plugin.Stop();
+        plugin.ProcessDownloadedTree(new RestSharp.RestResponse { Content = "[]" });
+        plugin.ProcessSkillExecutionResult(new ExecutionResult());
+        plugin.ProcessTreeResultUploadResponseContent(new ExecutionTreeDto(), "{}");
+    }
+
+    [Fact]
     public void UploadKeepsSkippedAndLeavesOutSent()
     {
         using var harness = new Harness(new JArray(new JObject { ["IncidentId"] = "INC-7" }).ToString());
