@@ -47,7 +47,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
         {
             Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Begin");
 
-            bool bSuccess = false;
+            bool isSuccess = false;
             string body = JsonConvert.SerializeObject(TreeResult);
             // When the run is still marked Sent, the RemediationStatus property is dropped from the
             // JSON, so the server receives no status field at all rather than Sent; any other
@@ -61,13 +61,13 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                 json.Property(nameof(ExecutionTreeDto.RemediationStatus)).Remove();
                 body = JsonConvert.SerializeObject(json);
             }
-            Tuple<bool, IRestResponse> rslt = PerformRestProcessing(Resources.UpdateExecutionTreeApiPath, Method.POST, null, body);
-            if (rslt.Item1)
+            Tuple<bool, IRestResponse> response = PerformRestProcessing(Resources.UpdateExecutionTreeApiPath, Method.POST, null, body);
+            if (response.Item1)
             {
                 // A successful call with empty content is not treated as a plain failure; it
                 // aborts the work unit by throwing, while a failed call only logs and returns
                 // false.
-                if (!string.IsNullOrEmpty(rslt.Item2.Content))
+                if (!string.IsNullOrEmpty(response.Item2.Content))
                 {
                     Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Tree result upload indicated success");
 
@@ -79,7 +79,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                         try
                         {
                             Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Calling into post-processing...");
-                            this.PerformTreeResultUploadPostProcessing(TreeResult, rslt.Item2.Content);
+                            this.PerformTreeResultUploadPostProcessing(TreeResult, response.Item2.Content);
                             Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Post-processing succeeded...");
                         }
                         catch(Exception ex)
@@ -89,15 +89,14 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                         }
                     }
 
-                    Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Tree result after server post-processing:\n{rslt.Item2.Content}");
+                    Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - Tree result after server post-processing:\n{response.Item2.Content}");
 
-                    bSuccess = true;
+                    isSuccess = true;
                 }
                 else
                 {
                     Log.Error($"[{InstanceName}] {nameof(PerformProcessing)} returned empty response.");
-                    AbortWorkUnitException ex = new AbortWorkUnitException("REST response content was empty or invalid");
-                    throw (ex);
+                    throw new AbortWorkUnitException("REST response content was empty or invalid");
                 }
             }
             else
@@ -107,7 +106,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
 
             Log.Debug($"[{InstanceName}] {nameof(PerformProcessing)} - End");
 
-            return bSuccess;
+            return isSuccess;
         }
     }
 }
