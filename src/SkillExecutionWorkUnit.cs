@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
@@ -150,7 +149,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
 
             if (!string.IsNullOrWhiteSpace(currentNode.Input))
             {
-                string scriptFileId = ((dynamic)JObject.Parse(currentNode.Input))["Script"].ToString().Trim();
+                string scriptFileId = JObject.Parse(currentNode.Input)["Script"].ToString().Trim();
 
                 List<Tuple<string, string>> parameters = new List<Tuple<string, string>>
                 {
