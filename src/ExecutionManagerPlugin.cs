@@ -292,18 +292,18 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
         }
         private bool ValidateExecutionTreeResponse(string response)
         {
-            bool resultString = false;
+            bool isValid = false;
             try
             {
                 JsonSchema schema;
                 _executionTreeResponseValidator.ReadJsonSchema("ExecutionTreeDownloadResponse", null, out schema);
-                resultString = _executionTreeResponseValidator.ValidateSchema(response, schema, null);
+                isValid = _executionTreeResponseValidator.ValidateSchema(response, schema, null);
                 // Deserialisation happens before the validity check because the skipped-status
                 // uploads need the plan objects.
                 var deserializedTreeResponseList = JsonConvert.DeserializeObject<List<ExecutionTreeDto>>(response);
                 // On a schema failure every plan is still reported to the server as Skipped before
                 // the throw, so incidents are not left without an outcome.
-                if (!resultString)
+                if (!isValid)
                 {
                     foreach (var deserializedTreeResponse in deserializedTreeResponseList)
                     {
@@ -327,7 +327,7 @@ namespace Torritix.Remediation.Agent.Plugin.ExecutionManager
                 throw;
             }
 
-            return resultString;
+            return isValid;
         }
     }
 }
